@@ -15,7 +15,7 @@ namespace Dorteria
     static class WebRuntime
     {
         /// <summary>The WebView2 SDK build the embedded DLLs come from.</summary>
-        public const string SdkVersion = "1.0.2045.28";
+        public const string SdkVersion = "1.0.2903.40";
 
         static string Root
         {
