@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Dorteria
@@ -15,8 +18,16 @@ namespace Dorteria
 
         internal Settings settings = Settings.Load();
         internal Game game;
+        internal Updater updater;
         internal readonly List<NButton> tabs = new List<NButton>();
         internal readonly List<Panel> pages = new List<Panel>();
+        bool busy;                      // one Updater job at a time
+
+        // The Play page
+        NLabel status, detail, playNote;
+        Bar bar;
+        internal CellGrid found;
+        internal NButton check, repair, cancel, play;
 
         public LauncherForm()
         {
@@ -29,7 +40,7 @@ namespace Dorteria
             ForeColor = Theme.Text;
             Font = Theme.Body(9.75F);
             ClientSize = new Size(S(920), S(600));
-            game = new Game(settings.GameFolder);
+            SetGame(settings.GameFolder);
 
             string[] names = { "Play", "Add-ons", "Account", "Website", "Settings" };
             for (int i = 0; i < names.Length; i++)
@@ -48,7 +59,21 @@ namespace Dorteria
                 Controls.Add(page);
                 pages.Add(page);
             }
+            BuildPlay(pages[0]);
             ShowPage(0);
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            if (settings.CheckOnOpen) Check(false);
+        }
+
+        void SetGame(string folder)
+        {
+            game = new Game(folder);
+            updater = new Updater(game);
+            updater.Report = delegate(Progress p) { Post(delegate { ShowProgress(p); }); };
         }
 
         internal void ShowPage(int index)
@@ -59,6 +84,214 @@ namespace Dorteria
                 tabs[i].Selected = i == index;
                 tabs[i].Invalidate();
             }
+        }
+
+        // ---------------- Play ----------------
+
+        void BuildPlay(Panel page)
+        {
+            int w = page.Width - S(56), y = page.Height - S(76);
+            status = Label(page, "Welcome back", Theme.Display(16F), Theme.Gold, S(28), S(22), w, S(34));
+            detail = Label(page, "", Theme.Body(9.25F), Theme.Soft, S(28), S(58), w, S(22));
+            bar = new Bar();
+            bar.SetBounds(S(28), S(86), w, S(10));
+            page.Controls.Add(bar);
+            // The grid is as tall as its cells; the panel around it scrolls.
+            Panel box = new Panel();
+            box.AutoScroll = true;
+            box.SetBounds(S(28), S(112), w, y - S(172));
+            page.Controls.Add(box);
+            found = new CellGrid(false);
+            found.SetBounds(0, 0, w - SystemInformation.VerticalScrollBarWidth, S(16));
+            box.Controls.Add(found);
+            playNote = Label(page, "", Theme.Body(9F), Theme.Soft, S(28), y - S(52), w, S(44));
+
+            check = Button(page, "Check files", ButtonKind.Ghost, S(28), y + S(8), S(130), S(40), delegate { Check(false); });
+            repair = Button(page, "Repair", ButtonKind.Ghost, S(170), y + S(8), S(110), S(40), delegate { Check(true); });
+            cancel = Button(page, "Cancel", ButtonKind.Ghost, S(292), y + S(8), S(110), S(40), delegate { updater.Cancel = true; });
+            cancel.Visible = false;
+            play = Button(page, "Play", ButtonKind.Play, S(28) + w - S(220), y, S(220), S(56), delegate
+            {
+                if (HasWork) Apply();
+                else PlayGame();
+            });
+            play.Font = Theme.Semibold(14F);
+        }
+
+        bool HasWork { get { return updater.Todo.Count + updater.RemoveTodo.Count > 0; } }
+
+        void ShowProgress(Progress p)
+        {
+            status.Text = p.Label;
+            detail.Text = p.Detail;
+            bar.Value = p.Value;
+        }
+
+        void Busy(bool on)
+        {
+            cancel.Visible = on;
+            check.Enabled = repair.Enabled = play.Enabled = !on;
+        }
+
+        /// <summary>Checks the game's files; deep hashes every one of them (Repair).</summary>
+        internal void Check(bool deep)
+        {
+            playNote.Text = "";
+            Job(delegate { updater.LoadManifest(); updater.Check(deep); }, ShowFound, playNote);
+        }
+
+        /// <summary>What the last check found, and the Play button to match.</summary>
+        void ShowFound()
+        {
+            found.Cells.Clear();
+            foreach (FileEntry f in updater.Todo)
+                found.Cells.Add(new CellGrid.Cell { Text = f.Title != "" ? f.Title : Path.GetFileName(f.Dest), Sub = Theme.Size(f.Size) });
+            foreach (string path in updater.RemoveTodo)
+                found.Cells.Add(new CellGrid.Cell { Text = Path.GetFileName(path), Sub = "to remove", Dim = true });
+            found.Height = found.Measure(found.Width);
+            found.Invalidate();
+
+            play.Text = HasWork ? "Update" : "Play";
+            play.Sub = HasWork ? Theme.Size(updater.TodoBytes) : null;
+            play.Invalidate();
+            detail.Text = "";
+            bar.Value = HasWork ? 0 : 1;
+            if (updater.Cancel) status.Text = "Cancelled";
+            else if (HasWork) status.Text = found.Cells.Count + (found.Cells.Count == 1 ? " file" : " files") + " to update";
+            else
+            {
+                status.Text = "Your game is up to date";
+                if (!settings.ExeAsked)
+                {
+                    settings.ExeAsked = true;
+                    settings.Save();
+                    PickExe(true, playNote);
+                }
+            }
+        }
+
+        void Apply()
+        {
+            List<string> errors = new List<string>();
+            playNote.Text = "";
+            Job(delegate { bool changed; updater.Apply(out changed, errors); }, delegate
+            {
+                if (updater.SelfUpdatedTo != null)
+                {
+                    // The new launcher finishes the job, pointed at the same server.
+                    try
+                    {
+                        Process.Start(updater.SelfUpdatedTo, "--source \"" + Updater.Source + "\" --website \"" + Program.Website + "\"");
+                        Close();
+                    }
+                    catch (Exception e) { playNote.Text = "The new launcher couldn't start: " + Why(e); }
+                    return;
+                }
+                ShowFound();
+                if (errors.Count > 0) playNote.Text = string.Join("\n", errors);
+            }, playNote);
+        }
+
+        internal void PlayGame()
+        {
+            try
+            {
+                string cache = Path.Combine(game.Folder, "Cache");
+                if (settings.ClearCache && Directory.Exists(cache)) Directory.Delete(cache, true);
+                Process.Start(new ProcessStartInfo(Path.Combine(game.Folder, "World of Dorteria.exe"))
+                {
+                    WorkingDirectory = game.Folder,
+                    UseShellExecute = false
+                });
+                if (settings.CloseOnPlay) Close();
+            }
+            catch (Exception e) { playNote.Text = "The game couldn't start: " + Why(e); }
+        }
+
+        /// <summary>The game icon picker, then the picked style's exe in place of the game's.</summary>
+        void PickExe(bool firstTime, NLabel note)
+        {
+            if (updater.Manifest == null)
+            {
+                Job(updater.LoadManifest, delegate { PickExe(firstTime, note); }, note);
+                return;
+            }
+            List<ExeStyle> styles = updater.Manifest.ExeStyles;
+            if (styles.Count == 0) return;
+            ExeStyle style;
+            using (ExePicker picker = new ExePicker(styles, ExeStyle.Current(game, styles), firstTime))
+            {
+                if (picker.ShowDialog(this) != DialogResult.OK) return;
+                style = picker.Chosen;
+            }
+            Job(delegate { InstallExe(style); }, delegate
+            {
+                status.Text = "Your game icon is " + style.Name + " now";
+                detail.Text = "";
+            }, note);
+        }
+
+        internal void InstallExe(ExeStyle style)
+        {
+            string part = Path.Combine(updater.TempFolder, style.Key + ".exe.part");
+            updater.Download(style.Url, style.Sha256, style.Size, part, style.Name, 1, 1);
+            string exe = Path.Combine(game.Folder, "World of Dorteria.exe");
+            if (File.Exists(exe)) File.Delete(exe);
+            File.Move(part, exe);
+        }
+
+        // ---------------- Running work ----------------
+
+        static string Why(Exception e) { return e.GetBaseException().Message; }
+
+        /// <summary>Back to the UI thread; a closed window drops it.</summary>
+        void Post(Action a)
+        {
+            try { BeginInvoke(a); }
+            catch { }
+        }
+
+        /// <summary>Runs disk or network work off the UI thread; after runs back on it with the error or null.</summary>
+        void Work(Action work, Action<Exception> after)
+        {
+            Task.Factory.StartNew(delegate
+            {
+                Exception error = null;
+                try { work(); }
+                catch (Exception e) { error = e; }
+                Post(delegate { after(error); });
+            });
+        }
+
+        /// <summary>An Updater job: one at a time, cancellable, its error shown in note.</summary>
+        bool Job(Action work, Action done, NLabel note)
+        {
+            if (busy) return false;
+            busy = true;
+            updater.Cancel = false;
+            Busy(true);
+            Work(work, delegate(Exception e)
+            {
+                busy = false;
+                Busy(false);
+                if (e == null) done();
+                else
+                {
+                    status.Text = "Something went wrong";
+                    detail.Text = "";
+                    note.Text = Why(e);
+                }
+            });
+            return true;
+        }
+
+        NButton Button(Control page, string text, ButtonKind kind, int x, int y, int w, int h, EventHandler click)
+        {
+            NButton b = new NButton(text, kind);
+            b.SetBounds(x, y, w, h);
+            b.Click += click;
+            page.Controls.Add(b);
+            return b;
         }
 
         /// <summary>A line of text on a page, like ExePicker's.</summary>

@@ -325,7 +325,7 @@ namespace Dorteria
             }
         }
 
-        string TempFolder
+        public string TempFolder
         {
             get
             {

@@ -1,5 +1,14 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Dorteria.Stubs;
+using Xunit;
+
+// The launcher keeps statics (Updater.Source, Program.ExePath) and one settings file.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Dorteria.Tests
 {
@@ -20,6 +29,40 @@ namespace Dorteria.Tests
             string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>Lets the window's posted work run until the condition holds.</summary>
+        public static void Until(Func<bool> condition)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(30);
+            while (!condition() && DateTime.UtcNow < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(condition());
+        }
+    }
+
+    /// <summary>The stand-in server with the demo data, started once and pointed at by the launcher.</summary>
+    static class Demo
+    {
+        public static readonly string GameExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "World of Dorteria.exe");
+        static StubServer server;
+
+        public static void Start()
+        {
+            if (server != null) return;
+            string repo = Path.GetDirectoryName(GameExe);
+            while (!File.Exists(Path.Combine(repo, "Dorteria.sln"))) repo = Path.GetDirectoryName(repo);
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server = new StubServer(port, Path.Combine(repo, "stubs", "data"), GameExe);
+            server.Start();
+            Updater.Source = server.Address + "downloads/";
+            Program.Website = server.Address;
         }
     }
 }
