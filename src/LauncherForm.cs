@@ -29,6 +29,10 @@ namespace Dorteria
         internal CellGrid found;
         internal NButton check, repair, cancel, play;
 
+        // The Add-ons page
+        internal ListPanel addonList;
+        internal NLabel addonNote;
+
         public LauncherForm()
         {
             Text = "Dorteria Launcher";
@@ -60,6 +64,7 @@ namespace Dorteria
                 pages.Add(page);
             }
             BuildPlay(pages[0]);
+            BuildAddons(pages[1]);
             ShowPage(0);
         }
 
@@ -84,6 +89,7 @@ namespace Dorteria
                 tabs[i].Selected = i == index;
                 tabs[i].Invalidate();
             }
+            if (index == 1) ReadAddons();
         }
 
         // ---------------- Play ----------------
@@ -238,6 +244,115 @@ namespace Dorteria
             string exe = Path.Combine(game.Folder, "World of Dorteria.exe");
             if (File.Exists(exe)) File.Delete(exe);
             File.Move(part, exe);
+        }
+
+        // ---------------- Add-ons ----------------
+
+        void BuildAddons(Panel page)
+        {
+            int w = page.Width - S(56);
+            Button(page, "Install from zip…", ButtonKind.Ghost, S(28), S(20), S(150), S(38), delegate { InstallZip(); });
+            Button(page, "Back up settings", ButtonKind.Ghost, S(190), S(20), S(150), S(38), delegate { Backup(); });
+            addonNote = Label(page, "", Theme.Body(9F), Theme.Soft, S(356), S(20), w - S(328), S(38));
+            addonNote.TextAlign = ContentAlignment.MiddleLeft;
+            addonList = new ListPanel();
+            addonList.SetBounds(S(28), S(72), w, page.Height - S(92));
+            page.Controls.Add(addonList);
+        }
+
+        /// <summary>The add-ons on disk, then the server's catalog, read again from scratch.</summary>
+        internal void ReadAddons()
+        {
+            // The server's own add-ons are the folders of its zips.
+            Manifest manifest = updater.Manifest;
+            HashSet<string> server = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (manifest != null)
+                foreach (FileEntry f in manifest.Files) if (f.IsZip) server.Add(f.Folder);
+            Game g = game;
+            List<AddonInfo> list = null;
+            Work(delegate { list = Addons.Scan(g, server); Addons.FillSizes(list); }, delegate(Exception e)
+            {
+                if (e != null) { addonNote.Text = Why(e); return; }
+                while (addonList.Controls.Count > 0) addonList.Controls[0].Dispose();
+                if (list.Count == 0) Row("No add-ons yet", "Install one from a zip, or from the catalog below.");
+                foreach (AddonInfo a in list) AddonRow(a);
+                if (manifest == null) return;
+                foreach (CatalogEntry c in manifest.Catalog)
+                {
+                    CatalogEntry entry = c;
+                    Card row = Row(c.Title, Theme.Size(c.Size) + " · from the catalog" + (c.Notes != "" ? " · " + c.Notes : ""));
+                    Button(row, Addons.CatalogInstalled(g, c) ? "Reinstall" : "Install", ButtonKind.Ghost,
+                           row.Width - S(130), S(12), S(114), S(34), delegate { InstallCatalog(entry); });
+                }
+            });
+        }
+
+        /// <summary>A row of the add-on list: a title over one line of detail.</summary>
+        Card Row(string title, string text)
+        {
+            Card row = new Card();
+            row.Size = new Size(addonList.Width - SystemInformation.VerticalScrollBarWidth - S(4), S(58));
+            row.Margin = new Padding(0, 0, 0, S(6));
+            Label(row, title, Theme.Semibold(10F), Theme.Heading, S(72), S(8), row.Width - S(220), S(22));
+            Label(row, text, Theme.Body(8.75F), Theme.Soft, S(72), S(30), row.Width - S(220), S(20));
+            addonList.Controls.Add(row);
+            return row;
+        }
+
+        void AddonRow(AddonInfo a)
+        {
+            Card row = Row(a.Title + (a.Version != "" ? "  " + a.Version : ""),
+                           Theme.Size(a.Bytes) + (a.Server ? " · from the server" : "") + (a.Notes != "" ? " · " + a.Notes : ""));
+            Toggle toggle = new Toggle();
+            toggle.On = a.On;
+            toggle.Location = new Point(S(14), (row.Height - toggle.Height) / 2);
+            row.Controls.Add(toggle);
+            toggle.Changed += delegate
+            {
+                if (Addons.SetEnabled(game, new[] { a.Folder }, toggle.On)) return;
+                toggle.On = !toggle.On;
+                addonNote.Text = "No character has logged in yet: play once, then turn add-ons on or off.";
+            };
+        }
+
+        void InstallZip()
+        {
+            string zip;
+            using (OpenFileDialog d = new OpenFileDialog())
+            {
+                d.Title = "Install an add-on";
+                d.Filter = "Add-on zips (*.zip)|*.zip";
+                if (d.ShowDialog(this) != DialogResult.OK) return;
+                zip = d.FileName;
+            }
+            List<string> installed = null;
+            Work(delegate { installed = Addons.InstallZip(game, zip); }, delegate(Exception e)
+            {
+                if (e != null) addonNote.Text = Why(e);
+                else addonNote.Text = installed.Count == 0 ? "That zip holds no add-on." : "Installed " + string.Join(", ", installed) + ".";
+                ReadAddons();
+            });
+        }
+
+        void Backup()
+        {
+            string zip = null;
+            Work(delegate { zip = Addons.BackupSettings(game); }, delegate(Exception e)
+            {
+                addonNote.Text = e != null ? Why(e) : "Your settings are saved in " + zip;
+            });
+        }
+
+        void InstallCatalog(CatalogEntry c)
+        {
+            addonNote.Text = "";
+            Job(delegate { updater.InstallCatalog(c, null); }, delegate
+            {
+                status.Text = c.Title + " is installed";
+                detail.Text = "";
+                addonNote.Text = c.Title + " is installed.";
+                ReadAddons();
+            }, addonNote);
         }
 
         // ---------------- Running work ----------------
