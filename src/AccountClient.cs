@@ -45,6 +45,9 @@ namespace Dorteria {
                 if (e.IsPrimitive || e == typeof(string) || e == typeof(object) || e == typeof(DateTime)
                     || e == typeof(Uri) || e == typeof(System.Collections.Hashtable)
                     || e == typeof(System.Collections.ArrayList) || e == typeof(System.Collections.SortedList)
+                    // the jar's paths sit in a synchronized SortedList, compared by culture
+                    || e.DeclaringType == typeof(System.Collections.SortedList)
+                    || e == typeof(System.Collections.Comparer) || e == typeof(System.Globalization.CompareInfo)
                     || (e.Namespace == "System.Net" && e.Assembly == typeof(CookieContainer).Assembly))
                     return t;
                 throw new SerializationException("unexpected type in the cookie jar");

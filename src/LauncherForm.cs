@@ -33,6 +33,22 @@ namespace Dorteria
         internal ListPanel addonList;
         internal NLabel addonNote;
 
+        // The Account page
+        internal AccountClient account;
+        Panel loginBox, accountBox;
+        internal Field accountName, password;
+        internal NButton logIn, logOut;
+        internal NLabel accountUser, accountNote;
+        internal CellGrid characters;
+
+        bool webShown;                  // the Website page is made when it is first opened
+
+        // The Settings page
+        internal Field folderField;
+        NButton folderButton;
+        internal Toggle closeOnPlay, clearCache, checkOnOpen;
+        NLabel settingsNote;
+
         public LauncherForm()
         {
             Text = "Dorteria Launcher";
@@ -65,6 +81,8 @@ namespace Dorteria
             }
             BuildPlay(pages[0]);
             BuildAddons(pages[1]);
+            BuildAccount(pages[2]);
+            BuildSettings(pages[4]);
             ShowPage(0);
         }
 
@@ -90,6 +108,8 @@ namespace Dorteria
                 tabs[i].Invalidate();
             }
             if (index == 1) ReadAddons();
+            if (index == 2) Ask(delegate { return account.Get(""); });
+            if (index == 3 && !webShown) ShowWebsite(pages[3]);
         }
 
         // ---------------- Play ----------------
@@ -136,7 +156,7 @@ namespace Dorteria
         void Busy(bool on)
         {
             cancel.Visible = on;
-            check.Enabled = repair.Enabled = play.Enabled = !on;
+            check.Enabled = repair.Enabled = play.Enabled = folderButton.Enabled = !on;
         }
 
         /// <summary>Checks the game's files; deep hashes every one of them (Repair).</summary>
@@ -230,11 +250,7 @@ namespace Dorteria
                 if (picker.ShowDialog(this) != DialogResult.OK) return;
                 style = picker.Chosen;
             }
-            Job(delegate { InstallExe(style); }, delegate
-            {
-                status.Text = "Your game icon is " + style.Name + " now";
-                detail.Text = "";
-            }, note);
+            Job(delegate { InstallExe(style); }, delegate { note.Text = "Your game icon is " + style.Name + " now."; }, note);
         }
 
         internal void InstallExe(ExeStyle style)
@@ -353,6 +369,174 @@ namespace Dorteria
                 addonNote.Text = c.Title + " is installed.";
                 ReadAddons();
             }, addonNote);
+        }
+
+        // ---------------- Account ----------------
+
+        void BuildAccount(Panel page)
+        {
+            int w = page.Width - S(56);
+            account = new AccountClient { Website = Program.Website };
+            accountNote = Label(page, "", Theme.Body(9F), Theme.Soft, S(28), page.Height - S(64), w, S(44));
+
+            loginBox = new Panel();
+            loginBox.SetBounds(S(28), S(22), w, S(240));
+            page.Controls.Add(loginBox);
+            Label(loginBox, "Log in to your account", Theme.Display(15F), Theme.Gold, 0, 0, w, S(34));
+            accountName = new Field();
+            accountName.Cue = "Account name";
+            accountName.SetBounds(0, S(52), S(320), S(40));
+            loginBox.Controls.Add(accountName);
+            password = new Field();
+            password.Cue = "Password";
+            password.Box.UseSystemPasswordChar = true;
+            password.SetBounds(0, S(102), S(320), S(40));
+            loginBox.Controls.Add(password);
+            logIn = Button(loginBox, "Log in", ButtonKind.Primary, 0, S(160), S(140), S(40), delegate
+            {
+                List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("username", accountName.Box.Text),
+                    new KeyValuePair<string, string>("password", password.Box.Text)
+                };
+                Ask(delegate { return account.Post("action=login", fields); });
+            });
+
+            accountBox = new Panel();
+            accountBox.SetBounds(S(28), S(22), w, page.Height - S(100));
+            accountBox.Visible = false;
+            page.Controls.Add(accountBox);
+            accountUser = Label(accountBox, "", Theme.Display(15F), Theme.Gold, 0, 0, w - S(150), S(34));
+            logOut = Button(accountBox, "Log out", ButtonKind.Ghost, w - S(130), 0, S(130), S(38), delegate
+            {
+                Ask(delegate
+                {
+                    account.Post("action=logout", new List<KeyValuePair<string, string>>());
+                    account.Forget();
+                    // A fresh token for the next login, since the jar that held it is gone.
+                    return account.Get("");
+                });
+            });
+            characters = new CellGrid(false);
+            characters.SetBounds(0, S(52), w, S(16));
+            accountBox.Controls.Add(characters);
+        }
+
+        /// <summary>Asks the site off the UI thread, then shows the account as it answered.</summary>
+        void Ask(Func<Dictionary<string, object>> ask)
+        {
+            Dictionary<string, object> d = null;
+            accountNote.Text = "";
+            Work(delegate { d = ask(); }, delegate(Exception e)
+            {
+                if (e != null) { accountNote.Text = Why(e); return; }
+                string user = Json.Str(d, "user");
+                loginBox.Visible = user == "";
+                accountBox.Visible = user != "";
+                accountUser.Text = user;
+                password.Box.Text = "";
+                characters.Cells.Clear();
+                foreach (Dictionary<string, object> row in J.List(d, "characters"))
+                    characters.Cells.Add(new CellGrid.Cell
+                    {
+                        Text = Json.Str(row, "name"),
+                        Sub = "Level " + Json.Str(row, "level") + " " + Json.Str(row, "class"),
+                        Color = J.Color(row, "color", Theme.Text),
+                        Url = Json.Str(row, "url")
+                    });
+                characters.Height = characters.Measure(characters.Width);
+                characters.Invalidate();
+            });
+        }
+
+        // ---------------- Website ----------------
+
+        void ShowWebsite(Panel page)
+        {
+            webShown = true;
+            string why = WebHost.Unavailable();
+            if (why == null)
+            {
+                ShowWebHost(page);
+                return;
+            }
+            Label(page, "The website can't be shown here", Theme.Display(15F), Theme.Gold, S(28), S(22), page.Width - S(56), S(34));
+            Label(page, "The reason: " + why + ".", Theme.Body(9.25F), Theme.Soft, S(28), S(62), page.Width - S(56), S(40));
+            Button(page, "Open in browser", ButtonKind.Primary, S(28), S(112), S(170), S(40), delegate { Program.Open(Program.Website); });
+        }
+
+        async void ShowWebHost(Panel page)
+        {
+            WebHost web = new WebHost(Program.Website);
+            NButton back = Button(page, "Back", ButtonKind.Ghost, S(12), S(6), S(80), S(32), delegate { web.Back(); });
+            Button(page, "Reload", ButtonKind.Ghost, S(100), S(6), S(80), S(32), delegate { web.Reload(); });
+            Button(page, "Open in browser", ButtonKind.Ghost, page.Width - S(162), S(6), S(150), S(32), delegate { Program.Open(web.Url); });
+            NLabel title = Label(page, "", Theme.Body(9.25F), Theme.Soft, S(196), S(12), page.Width - S(370), S(22));
+            back.Enabled = false;
+            web.Changed += delegate { back.Enabled = web.CanGoBack; };
+            web.TitleChanged += delegate(string t) { title.Text = t; };
+            web.SetBounds(0, S(44), page.Width, page.Height - S(44));
+            page.Controls.Add(web);
+            try
+            {
+                await web.Start();
+                web.Go(Program.Website);
+            }
+            catch (Exception e) { title.Text = Why(e); }
+        }
+
+        // ---------------- Settings ----------------
+
+        void BuildSettings(Panel page)
+        {
+            int w = page.Width - S(56);
+            Label(page, "Game folder", Theme.Semibold(10F), Theme.Heading, S(28), S(22), w, S(22));
+            folderField = new Field();
+            folderField.Box.ReadOnly = true;
+            folderField.Box.Text = game.Folder;
+            folderField.SetBounds(S(28), S(50), w - S(60), S(40));
+            page.Controls.Add(folderField);
+            folderButton = Button(page, "Choose the game folder", ButtonKind.Ghost, S(28) + w - S(48), S(50), S(48), S(40), delegate
+            {
+                using (FolderBrowserDialog d = new FolderBrowserDialog())
+                {
+                    d.SelectedPath = game.Folder;
+                    if (d.ShowDialog(this) == DialogResult.OK) SetFolder(d.SelectedPath);
+                }
+            });
+            folderButton.Icon = Icons.Draw("folder", Theme.Soft, S(20));
+
+            closeOnPlay = Option(page, "Close the launcher when the game starts", settings.CloseOnPlay, S(116), delegate(bool on) { settings.CloseOnPlay = on; });
+            clearCache = Option(page, "Clear the game's cache before it starts", settings.ClearCache, S(156), delegate(bool on) { settings.ClearCache = on; });
+            checkOnOpen = Option(page, "Check the game's files when the launcher opens", settings.CheckOnOpen, S(196), delegate(bool on) { settings.CheckOnOpen = on; });
+            Button(page, "Game icon…", ButtonKind.Ghost, S(28), S(250), S(150), S(38), delegate { PickExe(false, settingsNote); });
+            settingsNote = Label(page, "", Theme.Body(9F), Theme.Soft, S(28), S(302), w, S(44));
+        }
+
+        Toggle Option(Panel page, string text, bool on, int y, Action<bool> set)
+        {
+            Toggle toggle = new Toggle();
+            toggle.On = on;
+            toggle.Location = new Point(S(28), y);
+            page.Controls.Add(toggle);
+            Label(page, text, Theme.Body(9.75F), Theme.Text, S(84), y + S(3), page.Width - S(112), S(22));
+            toggle.Changed += delegate { set(toggle.On); settings.Save(); };
+            return toggle;
+        }
+
+        internal void SetFolder(string folder)
+        {
+            settings.GameFolder = folder;
+            settings.Save();
+            SetGame(folder);
+            folderField.Box.Text = game.Folder;
+            // Nothing is known of the new folder until it is checked.
+            found.Cells.Clear();
+            found.Invalidate();
+            play.Text = "Play";
+            play.Sub = null;
+            status.Text = "Welcome back";
+            if (settings.CheckOnOpen) Check(false);
         }
 
         // ---------------- Running work ----------------

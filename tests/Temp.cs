@@ -22,6 +22,7 @@ namespace Dorteria.Tests
             // Mono reads these on every GetFolderPath, so the launcher's profile lands here.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(Root, true); } catch { } };
         }
 
         public static string Folder()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -94,6 +95,93 @@ namespace Dorteria.Tests
                 Click(toggle);
                 Assert.False(toggle.On);
                 Assert.Equal(new[] { "Bars: disabled" }, File.ReadAllLines(Path.Combine(hero, "AddOns.txt")));
+            }
+        }
+
+        [Fact]
+        public void TheAccountPageLogsInStaysLoggedInForTheNextRunAndLogsOut()
+        {
+            Demo.Start();
+            using (LauncherForm form = Window(Temp.Folder()))
+            {
+                form.account.Forget();
+                form.tabs[2].PerformClickPublic();
+                Temp.Until(() => form.account.Csrf != "");
+                form.accountName.Box.Text = "demo";
+                form.password.Box.Text = "wrong";
+                form.logIn.PerformClickPublic();
+                Temp.Until(() => form.accountNote.Text != "");
+                Assert.Equal("That account name or password is wrong.", form.accountNote.Text);
+
+                form.password.Box.Text = "dorteria";
+                form.logIn.PerformClickPublic();
+                Temp.Until(() => form.characters.Cells.Count == 3);
+                Assert.Equal("demo", form.accountUser.Text);
+                Assert.Equal("Level 60 Warrior", form.characters.Cells[0].Sub);
+                Assert.Equal(ColorTranslator.FromHtml("#C79C6E"), form.characters.Cells[0].Color);
+            }
+            using (LauncherForm next = Window(Temp.Folder()))
+            {
+                next.tabs[2].PerformClickPublic();
+                Temp.Until(() => next.accountUser.Text == "demo");
+                next.logOut.PerformClickPublic();
+                Temp.Until(() => next.accountUser.Text == "");
+                Assert.Empty(next.characters.Cells);
+            }
+            Assert.Equal("", Json.Str(new AccountClient { Website = Program.Website }.Get(""), "user"));
+        }
+
+        [Fact]
+        public void TheWebsitePageUnpacksTheWebViewAndSaysWhyItCantShowTheSite()
+        {
+            // As Main does, before anything names a WebView2 type.
+            WebRuntime.Hook();
+            using (LauncherForm form = Window(Temp.Folder()))
+            {
+                form.tabs[3].PerformClickPublic();
+                Assert.Contains(form.pages[3].Controls.OfType<NLabel>(), l => l.Text.StartsWith("The reason: "));
+                Assert.Contains(form.pages[3].Controls.OfType<NButton>(), b => b.Text == "Open in browser");
+            }
+            Assert.EndsWith("1.0.2903.40", WebRuntime.Folder);
+            string[][] files = { new[] { "webview2.core.dll", "Microsoft.Web.WebView2.Core.dll" },
+                                 new[] { "webview2.winforms.dll", "Microsoft.Web.WebView2.WinForms.dll" },
+                                 new[] { "webview2.loader.x64.dll", "WebView2Loader.dll" } };
+            foreach (string[] f in files)
+                Assert.Equal(Theme.Resource(f[0]).Length, new FileInfo(Path.Combine(WebRuntime.Folder, f[1])).Length);
+        }
+
+        [Fact]
+        public void TheSettingsTogglesAreSavedAndAMissingKeyKeepsItsDefault()
+        {
+            using (LauncherForm form = Window(Temp.Folder()))
+            {
+                Click(form.closeOnPlay);
+                Click(form.checkOnOpen);
+            }
+            Settings s = Settings.Load();
+            Assert.True(s.CloseOnPlay);
+            Assert.False(s.CheckOnOpen);
+            Assert.True(s.ClearCache);
+
+            File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                           "Dorteria Launcher", "settings.json"), "{\"clearCache\":false}");
+            s = Settings.Load();
+            Assert.False(s.ClearCache);
+            Assert.True(s.CloseOnPlay);
+            Assert.True(s.CheckOnOpen);
+        }
+
+        [Fact]
+        public void ANewGameFolderIsSavedAndChecked()
+        {
+            Demo.Start();
+            string dir = Temp.Folder();
+            using (LauncherForm form = Window(Temp.Folder()))
+            {
+                form.SetFolder(dir);
+                Assert.Equal(dir, Settings.Load().GameFolder);
+                Temp.Until(() => form.found.Cells.Count == 4);
+                Assert.Equal("Update", form.play.Text);
             }
         }
     }
