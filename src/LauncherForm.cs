@@ -24,7 +24,8 @@ namespace Dorteria
         bool busy;                      // one Updater job at a time
 
         // The Play page
-        NLabel status, detail, playNote;
+        NLabel status, detail;
+        internal NLabel playNote;
         Bar bar;
         internal CellGrid found;
         internal NButton check, repair, cancel, play;
@@ -44,7 +45,7 @@ namespace Dorteria
         bool webShown;                  // the Website page is made when it is first opened
 
         // The Settings page
-        internal Field folderField;
+        Field folderField;
         NButton folderButton;
         internal Toggle closeOnPlay, clearCache, checkOnOpen;
         NLabel settingsNote;

@@ -45,11 +45,14 @@ namespace Dorteria.Tests
         public void PlayClearsTheCacheAndStartsTheGameInItsFolder()
         {
             string dir = Temp.Folder(), log = Path.Combine(dir, "played.log");
-            File.Copy(Demo.GameExe, Path.Combine(dir, "World of Dorteria.exe"));
-            Directory.CreateDirectory(Path.Combine(dir, "Cache", "WDB"));
             using (LauncherForm form = Window(dir))
             {
                 Assert.Equal("Play", form.play.Text);
+                form.play.PerformClickPublic();
+                Assert.StartsWith("The game couldn't start", form.playNote.Text);
+
+                File.Copy(Demo.GameExe, Path.Combine(dir, "World of Dorteria.exe"));
+                Directory.CreateDirectory(Path.Combine(dir, "Cache", "WDB"));
                 form.play.PerformClickPublic();
                 Assert.False(Directory.Exists(Path.Combine(dir, "Cache")));
                 Temp.Until(() => File.Exists(log));
