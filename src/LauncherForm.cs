@@ -219,13 +219,15 @@ namespace Dorteria
             }, playNote);
         }
 
+        string GameExe { get { return Path.Combine(game.Folder, "World of Dorteria.exe"); } }
+
         internal void PlayGame()
         {
             try
             {
                 string cache = Path.Combine(game.Folder, "Cache");
                 if (settings.ClearCache && Directory.Exists(cache)) Directory.Delete(cache, true);
-                Process.Start(new ProcessStartInfo(Path.Combine(game.Folder, "World of Dorteria.exe"))
+                Process.Start(new ProcessStartInfo(GameExe)
                 {
                     WorkingDirectory = game.Folder,
                     UseShellExecute = false
@@ -258,9 +260,8 @@ namespace Dorteria
         {
             string part = Path.Combine(updater.TempFolder, style.Key + ".exe.part");
             updater.Download(style.Url, style.Sha256, style.Size, part, style.Name, 1, 1);
-            string exe = Path.Combine(game.Folder, "World of Dorteria.exe");
-            if (File.Exists(exe)) File.Delete(exe);
-            File.Move(part, exe);
+            if (File.Exists(GameExe)) File.Delete(GameExe);
+            File.Move(part, GameExe);
         }
 
         // ---------------- Add-ons ----------------
