@@ -372,6 +372,9 @@ namespace Dorteria
             grid.BackColor = Theme.PanelSolid;
             grid.SetBounds(S(24), S(112), ClientSize.Width - S(36), gridH + S(8));
             Controls.Add(grid);
+            // The handle is made before the thumbnails load: BeginInvoke throws without one, and a
+            // cached picture is ready long before ShowDialog would make it.
+            CreateHandle();
 
             foreach (ExeStyle st0 in styles)
             {
@@ -424,8 +427,8 @@ namespace Dorteria
                     // BeginInvoke.
                     Image img = style.LoadImage();
                     if (img == null) return;
-                    // BeginInvoke throws if the form's handle is gone, for example after the
-                    // dialog closed; the image is then dropped. The IsDisposed check covers a
+                    // BeginInvoke throws once the form's handle is gone, after the dialog
+                    // closed; the image is then dropped. The IsDisposed check covers a
                     // picture box disposed before the callback runs.
                     try { BeginInvoke(new Action(delegate { if (!pic.IsDisposed) pic.Image = img; })); }
                     catch { }

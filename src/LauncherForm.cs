@@ -253,7 +253,13 @@ namespace Dorteria
                 if (picker.ShowDialog(this) != DialogResult.OK) return;
                 style = picker.Chosen;
             }
-            Job(delegate { InstallExe(style); }, delegate { note.Text = "Your game icon is " + style.Name + " now."; }, note);
+            Job(delegate { InstallExe(style); }, delegate
+            {
+                status.Text = "Your game icon is " + style.Name + " now";
+                detail.Text = "";
+                bar.Value = 1;
+                note.Text = status.Text + ".";
+            }, note);
         }
 
         internal void InstallExe(ExeStyle style)

@@ -76,6 +76,28 @@ namespace Dorteria.Tests
         }
 
         [Fact]
+        public void ThePickerShowsThePicturesAlreadyInTheIconCache()
+        {
+            Temp.Folder();
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dorteria Launcher", "exe-icons");
+            Directory.CreateDirectory(cache);
+            List<ExeStyle> styles = new List<ExeStyle>();
+            foreach (string key in new[] { "red", "blue" })
+            {
+                using (Bitmap picture = new Bitmap(8, 8)) picture.Save(Path.Combine(cache, key + ".png"));
+                styles.Add(new ExeStyle { Key = key, Name = key, Image = "http://127.0.0.1:9/" + key + ".png" });
+            }
+            using (ExePicker picker = new ExePicker(styles, null, false))
+            {
+                List<PictureBox> pictures = new List<PictureBox>();
+                foreach (Control grid in picker.Controls)
+                    foreach (Control card in grid.Controls) pictures.AddRange(card.Controls.OfType<PictureBox>());
+                Assert.Equal(2, pictures.Count);
+                Temp.Until(() => pictures.All(p => p.Image != null));
+            }
+        }
+
+        [Fact]
         public void TheAddOnToggleWritesEveryCharactersAddOnsTxt()
         {
             string dir = Temp.Folder();
