@@ -85,7 +85,7 @@ namespace Dorteria.Tests
             foreach (string key in new[] { "red", "blue" })
             {
                 using (Bitmap picture = new Bitmap(8, 8)) picture.Save(Path.Combine(cache, key + ".png"));
-                styles.Add(new ExeStyle { Key = key, Name = key, Image = "http://127.0.0.1:9/" + key + ".png" });
+                styles.Add(new ExeStyle { Key = key, Name = key });
             }
             using (ExePicker picker = new ExePicker(styles, null, false))
             {
