@@ -157,10 +157,13 @@ namespace Dorteria {
                 // With no HTTP answer (timeout, name lookup, refused connection), the original
                 // WebException goes up unchanged.
                 if (resp == null) throw;
-                // A 404 is singled out because it means the site lacks the account page.
-                if (resp.StatusCode == HttpStatusCode.NotFound)
-                    throw new Exception("the website doesn't have the launcher's account page yet (launcher_account.php)");
-                throw new Exception("the website answered " + (int)resp.StatusCode + " " + resp.StatusDescription);
+                // The error answer is closed too, or it keeps its pooled connection.
+                using (resp) {
+                    // A 404 is singled out because it means the site lacks the account page.
+                    if (resp.StatusCode == HttpStatusCode.NotFound)
+                        throw new Exception("the website doesn't have the launcher's account page yet (launcher_account.php)");
+                    throw new Exception("the website answered " + (int)resp.StatusCode + " " + resp.StatusDescription);
+                }
             }
             Dictionary<string, object> d;
             try { d = Json.Parse(text); }

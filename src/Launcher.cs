@@ -296,10 +296,11 @@ namespace Dorteria
                         File.Move(cached + ".part", cached);
                     }
                 }
-                // Copies the decoded image into a new Bitmap so the stream can be closed without
-                // breaking the image that is returned.
+                // Copies the decoded image into a new Bitmap so the stream and the decoded image
+                // can be closed without breaking the image that is returned.
                 using (FileStream fs = File.OpenRead(cached))
-                    return new Bitmap(System.Drawing.Image.FromStream(fs));
+                using (System.Drawing.Image decoded = System.Drawing.Image.FromStream(fs))
+                    return new Bitmap(decoded);
             }
             catch { return null; }
         }

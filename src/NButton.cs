@@ -153,8 +153,8 @@ namespace Dorteria
                     // margin.
                     TextFormatFlags af = roomy ? TextFormatFlags.HorizontalCenter : TextFormatFlags.Default;
                     if (bigSz > 0) { g.DrawImage(BigIcon, (Width - bigSz) / 2, by, bigSz, bigSz); by += bigSz + Theme.S(10f); }
-                    TextRenderer.DrawText(g, Text, Font, new Rectangle(mx, by, Width - mx * 2, thh), ink, af | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
-                    TextRenderer.DrawText(g, Sub, smallFont, new Rectangle(mx, by + thh + Theme.S(2f), Width - mx * 2, shh), Theme.Muted, af | TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+                    TextRenderer.DrawText(g, Text, Font, new Rectangle(mx, by, Width - mx * 2, thh), ink, af | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
+                    TextRenderer.DrawText(g, Sub, smallFont, new Rectangle(mx, by + thh + Theme.S(2f), Width - mx * 2, shh), Theme.Muted, af | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
                 }
             }
             else

@@ -279,6 +279,8 @@ namespace Dorteria
                 {
                     try { File.Delete(part); } catch { }
                 }
+                // The error answer is closed first, or it keeps its pooled connection.
+                if (r != null) r.Close();
                 // Rethrown so Download counts the attempt and retries after its back-off.
                 throw;
             }
@@ -337,8 +339,10 @@ namespace Dorteria
 
         static string PartName(string url)
         {
-            // The part file name is the URL with its slashes flattened, so the same URL always
-            // maps to the same part file and a later run can resume it.
+            // The part file name is the URL with its slashes, and any other character a file name
+            // can't hold (an absolute URL's colon), flattened, so the same URL always maps to the
+            // same part file and a later run can resume it.
+            foreach (char c in Path.GetInvalidFileNameChars()) url = url.Replace(c, '_');
             return url.Replace('/', '_').Replace('\\', '_') + ".part";
         }
 
