@@ -53,9 +53,18 @@ namespace Dorteria
             req.Timeout = 20000;
             req.ReadWriteTimeout = 20000;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-            using (var resp = req.GetResponse())
-            using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                return sr.ReadToEnd();
+            try
+            {
+                using (var resp = req.GetResponse())
+                using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                    return sr.ReadToEnd();
+            }
+            catch (WebException we)
+            {
+                // An error answer is closed too, or it keeps its pooled connection.
+                if (we.Response != null) we.Response.Close();
+                throw;
+            }
         }
 
         public void LoadManifest()
