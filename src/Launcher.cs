@@ -377,11 +377,8 @@ namespace Dorteria
             // cached picture is ready long before ShowDialog would make it.
             CreateHandle();
 
-            foreach (ExeStyle st0 in styles)
+            foreach (ExeStyle style in styles)
             {
-                // Copies the loop variable so each card's handlers and background task capture
-                // their own style.
-                ExeStyle style = st0;
                 Panel card = new Panel();
                 card.Size = new Size(cardW, cardH);
                 card.Margin = new System.Windows.Forms.Padding(0, 0, gap, gap);

@@ -303,10 +303,9 @@ namespace Dorteria
                 if (manifest == null) return;
                 foreach (CatalogEntry c in manifest.Catalog)
                 {
-                    CatalogEntry entry = c;
                     Card row = Row(c.Title, Theme.Size(c.Size) + " · from the catalog" + (c.Notes != "" ? " · " + c.Notes : ""));
                     Button(row, Addons.CatalogInstalled(g, c) ? "Reinstall" : "Install", ButtonKind.Ghost,
-                           row.Width - S(130), S(12), S(114), S(34), delegate { InstallCatalog(entry); });
+                           row.Width - S(130), S(12), S(114), S(34), delegate { InstallCatalog(c); });
                 }
             });
         }

@@ -161,9 +161,8 @@ namespace Dorteria
                 done++;
                 if (Cancel) return;
 
-                // Each loop pass gets its own copies, so the hashing delegate reports the file and
-                // index it was created for.
-                var cur = f;                            // capture for the lambda
+                // Each loop pass gets its own copy of the index, so the hashing delegate reports
+                // the one it was created for.
                 int at = done;
                 Report(new Progress
                 {
@@ -177,9 +176,9 @@ namespace Dorteria
                     Report(new Progress
                     {
                         Busy = true,
-                        Label = "Checking " + Path.GetFileName(cur.Dest.Replace("{locale}", Game.Locale)),
-                        Detail = at + " of " + wanted.Count + " · " + Theme.Size(d) + " of " + Theme.Size(cur.Size),
-                        Value = ((at - 1) + d / (double)Math.Max(1L, cur.Size)) / Math.Max(1, wanted.Count)
+                        Label = "Checking " + Path.GetFileName(f.Dest.Replace("{locale}", Game.Locale)),
+                        Detail = at + " of " + wanted.Count + " · " + Theme.Size(d) + " of " + Theme.Size(f.Size),
+                        Value = ((at - 1) + d / (double)Math.Max(1L, f.Size)) / Math.Max(1, wanted.Count)
                     });
                 };
 
