@@ -158,7 +158,7 @@ namespace Dorteria
         // character's file says it is disabled; any other character keeps it on.
         static Dictionary<string, bool> ReadEnabled(Game g)
         {
-            Dictionary<string, int> offnessScore = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> disabledCount = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             List<string> files = CharacterFiles(g);
             foreach (string f in files)
                 if (File.Exists(f))
@@ -170,14 +170,14 @@ namespace Dorteria
                         if (at <= 0) continue;
                         string name = line.Substring(0, at).Trim();
                         if (!line.Substring(at + 1).Trim().Equals("disabled", StringComparison.OrdinalIgnoreCase)) continue;
-                        offnessScore.TryGetValue(name, out int n);
-                        offnessScore[name] = n + 1;
+                        disabledCount.TryGetValue(name, out int n);
+                        disabledCount[name] = n + 1;
                     }
             Dictionary<string, bool> onOff = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             // A name is off only if its disabled count reaches the number of character files,
             // missing files included. Disabled for 2 of 3 characters, it stays on. Names never
             // disabled are absent here and load by default.
-            foreach (KeyValuePair<string, int> kv in offnessScore) onOff[kv.Key] = kv.Value < files.Count;
+            foreach (KeyValuePair<string, int> kv in disabledCount) onOff[kv.Key] = kv.Value < files.Count;
             return onOff;
         }
 

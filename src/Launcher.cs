@@ -509,7 +509,7 @@ namespace Dorteria
     // ---------------- Tiny JSON helpers around .NET serializer ----------------
     static class Json
     {
-        static System.Web.Script.Serialization.JavaScriptSerializer S()
+        static System.Web.Script.Serialization.JavaScriptSerializer Serializer()
         {
             // Raises the length limit so large manifests do not fail to parse.
             return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
@@ -517,13 +517,13 @@ namespace Dorteria
 
         public static Dictionary<string, object> Parse(string text)
         {
-            object o = S().DeserializeObject(text);
+            object o = Serializer().DeserializeObject(text);
             // A JSON value that is not an object, such as an array or a number, yields an empty
             // dictionary; null input is left to the serializer.
             return o as Dictionary<string, object> ?? new Dictionary<string, object>();
         }
 
-        public static string Write(object o) { return S().Serialize(o); }
+        public static string Write(object o) { return Serializer().Serialize(o); }
 
         public static string Str(Dictionary<string, object> d, string key)
         {

@@ -42,7 +42,7 @@ namespace Dorteria
         /// <summary>
         /// Raises Click only while enabled, so the same handlers run as for a mouse click.
         /// </summary>
-        public void PerformClickPublic() { if (Enabled) OnClick(EventArgs.Empty); }
+        public void PerformClick() { if (Enabled) OnClick(EventArgs.Empty); }
 
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         /// <summary>

@@ -71,8 +71,8 @@ namespace Dorteria
         {
             // An ARM64 machine gets the ARM64 loader whatever the process bitness. Elsewhere the
             // choice follows Is64BitProcess.
-            string test = (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") ?? "").ToUpperInvariant();
-            if (test == "ARM64") return "webview2.loader.arm64.dll";
+            string arch = (Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") ?? "").ToUpperInvariant();
+            if (arch == "ARM64") return "webview2.loader.arm64.dll";
             return Environment.Is64BitProcess ? "webview2.loader.x64.dll" : "webview2.loader.x86.dll";
         }
 

@@ -35,7 +35,7 @@ namespace Dorteria.Tests
                 Assert.Equal(new[] { "Play", "Add-ons", "Account", "Website", "Settings" },
                              form.tabs.ConvertAll(t => t.Text).ToArray());
                 Assert.True(form.tabs[0].Selected);
-                form.tabs[4].PerformClickPublic();
+                form.tabs[4].PerformClick();
                 Assert.True(form.tabs[4].Selected);
                 Assert.False(form.tabs[0].Selected);
             }
@@ -48,12 +48,12 @@ namespace Dorteria.Tests
             using (LauncherForm form = Window(dir))
             {
                 Assert.Equal("Play", form.play.Text);
-                form.play.PerformClickPublic();
+                form.play.PerformClick();
                 Assert.StartsWith("The game couldn't start", form.playNote.Text);
 
                 File.Copy(Demo.GameExe, Path.Combine(dir, "World of Dorteria.exe"));
                 Directory.CreateDirectory(Path.Combine(dir, "Cache", "WDB"));
-                form.play.PerformClickPublic();
+                form.play.PerformClick();
                 Assert.False(Directory.Exists(Path.Combine(dir, "Cache")));
                 Temp.Until(() => File.Exists(log));
                 Assert.Contains(dir, File.ReadAllText(log));
@@ -106,7 +106,7 @@ namespace Dorteria.Tests
             File.WriteAllText(Path.Combine(g.AddOns, "Bars", "Bars.toc"), "## Title: Bars\n");
             using (LauncherForm form = Window(dir))
             {
-                form.tabs[1].PerformClickPublic();
+                form.tabs[1].PerformClick();
                 Temp.Until(() => form.addonList.Controls.Count > 0);
                 Toggle toggle = form.addonList.Controls[0].Controls.OfType<Toggle>().Single();
 
@@ -130,16 +130,16 @@ namespace Dorteria.Tests
             using (LauncherForm form = Window(Temp.Folder()))
             {
                 form.account.Forget();
-                form.tabs[2].PerformClickPublic();
+                form.tabs[2].PerformClick();
                 Temp.Until(() => form.account.Csrf != "");
                 form.accountName.Box.Text = "demo";
                 form.password.Box.Text = "wrong";
-                form.logIn.PerformClickPublic();
+                form.logIn.PerformClick();
                 Temp.Until(() => form.accountNote.Text != "");
                 Assert.Equal("That account name or password is wrong.", form.accountNote.Text);
 
                 form.password.Box.Text = "dorteria";
-                form.logIn.PerformClickPublic();
+                form.logIn.PerformClick();
                 Temp.Until(() => form.characters.Cells.Count == 3);
                 Assert.Equal("demo", form.accountUser.Text);
                 Assert.Equal("Level 60 Warrior", form.characters.Cells[0].Sub);
@@ -147,9 +147,9 @@ namespace Dorteria.Tests
             }
             using (LauncherForm next = Window(Temp.Folder()))
             {
-                next.tabs[2].PerformClickPublic();
+                next.tabs[2].PerformClick();
                 Temp.Until(() => next.accountUser.Text == "demo");
-                next.logOut.PerformClickPublic();
+                next.logOut.PerformClick();
                 Temp.Until(() => next.accountUser.Text == "");
                 Assert.Empty(next.characters.Cells);
             }
@@ -163,7 +163,7 @@ namespace Dorteria.Tests
             WebRuntime.Hook();
             using (LauncherForm form = Window(Temp.Folder()))
             {
-                form.tabs[3].PerformClickPublic();
+                form.tabs[3].PerformClick();
                 Assert.Contains(form.pages[3].Controls.OfType<NLabel>(), l => l.Text.StartsWith("The reason: "));
                 Assert.Contains(form.pages[3].Controls.OfType<NButton>(), b => b.Text == "Open in browser");
             }
