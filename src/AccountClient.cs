@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -64,8 +65,7 @@ namespace Dorteria {
                     byte[] raw = ProtectedData.Unprotect(encrypted, null,
                                                           DataProtectionScope.CurrentUser);
                     using (MemoryStream ms = new MemoryStream(raw)) {
-                        System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter =
-                            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                        BinaryFormatter formatter = new BinaryFormatter();
                         formatter.Binder = new CookieJarBinder();
                         cookies = (CookieContainer)formatter.Deserialize(ms);
                     }
@@ -82,8 +82,7 @@ namespace Dorteria {
                     // Serialization holds the gate so the jar is not swapped by Forget while it is
                     // being written.
                     lock (gate) {
-                        new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter()
-                            .Serialize(ms, cookies);
+                        new BinaryFormatter().Serialize(ms, cookies);
                     }
                     raw = ms.ToArray();
                 }

@@ -84,7 +84,7 @@ namespace Dorteria
             foreach (string dir in Directory.GetDirectories(g.AddOns))
             {
                 string folder = Path.GetFileName(dir);
-                // Those folders are skipped, and so is any folder without a toc.
+                // The game's own interface folders are skipped, and so is any folder without a toc.
                 if (folder.StartsWith("Blizzard_", StringComparison.OrdinalIgnoreCase)) continue;
                 string toc = TocOf(dir);
                 if (toc == null) continue;
@@ -218,7 +218,7 @@ namespace Dorteria
         public static List<string> InstallZip(Game g, string zip)
         {
             // A fresh folder per call keeps two installs from mixing their files.
-            string staging = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dorteria-addon-" + Guid.NewGuid().ToString("N"));
+            string staging = Path.Combine(Path.GetTempPath(), "dorteria-addon-" + Guid.NewGuid().ToString("N"));
             var installed = new List<string>();
             try
             {
@@ -229,8 +229,8 @@ namespace Dorteria
                 Directory.CreateDirectory(g.AddOns);
                 foreach (string f in folders)
                 {
-                    string name = System.IO.Path.GetFileName(f);
-                    string to = System.IO.Path.Combine(g.AddOns, name);
+                    string name = Path.GetFileName(f);
+                    string to = Path.Combine(g.AddOns, name);
                     // The old folder goes first, so files dropped from the new version don't
                     // linger.
                     if (Directory.Exists(to)) Directory.Delete(to, true);
@@ -246,18 +246,18 @@ namespace Dorteria
         {
             // Only folders one to four levels below staging are examined.
             if (depth > 4) return;
-            string name = System.IO.Path.GetFileName(dir);
+            string name = Path.GetFileName(dir);
             // The staging root never counts, and a match stops the descent, so an add-on nested
             // inside another is copied with it rather than on its own.
-            if (depth > 0 && File.Exists(System.IO.Path.Combine(dir, name + ".toc"))) { found.Add(dir); return; }
+            if (depth > 0 && File.Exists(Path.Combine(dir, name + ".toc"))) { found.Add(dir); return; }
             foreach (string sub in Directory.GetDirectories(dir)) Find(sub, found, depth + 1);
         }
 
         static void CopyFolder(string from, string to)
         {
             Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from)) File.Copy(file, System.IO.Path.Combine(to, System.IO.Path.GetFileName(file)), true);
-            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, System.IO.Path.Combine(to, System.IO.Path.GetFileName(dir)));
+            foreach (string file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            foreach (string dir in Directory.GetDirectories(from)) CopyFolder(dir, Path.Combine(to, Path.GetFileName(dir)));
         }
 
         /// <summary>A catalog entry counts as installed only when every folder from its zip is there.</summary>
@@ -265,7 +265,7 @@ namespace Dorteria
         {
             // An entry with no folders counts as installed.
             foreach (string f in c.Folders)
-                if (!System.IO.Directory.Exists(System.IO.Path.Combine(g.AddOns, f))) return false;
+                if (!Directory.Exists(Path.Combine(g.AddOns, f))) return false;
             return true;
         }
 
@@ -276,11 +276,11 @@ namespace Dorteria
         public static string BackupSettings(Game g)
         {
             if (!Directory.Exists(g.Wtf)) throw new DirectoryNotFoundException("There is no WTF folder yet: log in once first.");
-            string dir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Dorteria backups");
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Dorteria backups");
             Directory.CreateDirectory(dir);
             // Named to the minute, so a second backup in the same minute replaces the first, since
             // CreateFromDirectory refuses an existing file.
-            string zip = System.IO.Path.Combine(dir, "WTF " + DateTime.Now.ToString("yyyy-MM-dd HHmm") + ".zip");
+            string zip = Path.Combine(dir, "WTF " + DateTime.Now.ToString("yyyy-MM-dd HHmm") + ".zip");
             if (File.Exists(zip)) File.Delete(zip);
             // Inside the zip, entries sit under the WTF folder's own name.
             ZipFile.CreateFromDirectory(g.Wtf, zip, CompressionLevel.Optimal, true);
