@@ -382,7 +382,7 @@ namespace Dorteria
                 Panel card = new Panel();
                 card.Size = new Size(cardW, cardH);
                 card.Margin = new System.Windows.Forms.Padding(0, 0, gap, gap);
-                card.BackColor = Color.FromArgb(24, 17, 36);
+                card.BackColor = Theme.PanelSolid;
                 card.Cursor = Theme.Hand;
                 card.Tag = style;
                 card.AccessibleName = style.Name;

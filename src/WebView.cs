@@ -174,7 +174,7 @@ namespace Dorteria
                 return string.IsNullOrEmpty(v) ? "Microsoft Edge WebView2 Runtime isn't installed" : null;
             }
             catch (WebView2RuntimeNotFoundException) { return "Microsoft Edge WebView2 Runtime isn't installed"; }
-            catch (Exception e) { return (e.GetBaseException().Message); }
+            catch (Exception e) { return e.GetBaseException().Message; }
         }
 
         public async Task Start()
